@@ -86,5 +86,83 @@ namespace MIMEVIA.Revit.Tests
             Assert.Equal(height, (int)manifest["height"]);
             Assert.Contains("MIMEVIA Studio: Saved — it will appear in MIMEVIA Studio when it opens", dialogs.ToString());
         }
+
+        [Fact]
+        public void StartupReusesExistingMimeviaTab()
+        {
+            var app = new UIControlledApplication();
+            app.CreateRibbonTab("MIMEVIA");
+
+            Assert.Equal(Result.Succeeded, new MimeviaRibbon().OnStartup(app));
+
+            var panel = Assert.Single(app.GetRibbonPanels("MIMEVIA"));
+            Assert.Equal("Send View", Assert.Single(panel.GetItems()).ItemText);
+        }
+
+        [Theory]
+        [InlineData(ViewType.ThreeD, true, true)]
+        [InlineData(ViewType.ThreeD, false, false)]
+        [InlineData(ViewType.Schedule, false, true)]
+        [InlineData(ViewType.DrawingSheet, false, true)]
+        [InlineData(ViewType.ProjectBrowser, false, true)]
+        public void SendRefusesViewsThatCannotBeExported(ViewType type, bool template, bool printable)
+        {
+            var view = new View { Id = new ElementId(7), Name = "View", ViewType = type, IsTemplate = template, CanBePrinted = printable };
+
+            Assert.Equal(Result.Cancelled, Send(view, Window(view, 1600, 900)));
+
+            Assert.Equal("MIMEVIA Studio: Open a 2D or 3D view to send", dialogs.ToString().Trim());
+            Assert.False(Directory.Exists(Inbox));
+        }
+
+        [Theory]
+        [InlineData(0, "Sent to MIMEVIA Studio")]
+        [InlineData(-20, "Saved — it will appear in MIMEVIA Studio when it opens")]
+        [InlineData(60, "Saved — it will appear in MIMEVIA Studio when it opens")]
+        public void SendSaysWhetherStudioHeartbeatIsFresh(int secondsFromNow, string dialog)
+        {
+            var heartbeat = Path.Combine(data, "MIMEVIA Studio", "bridge", "studio.alive");
+            Directory.CreateDirectory(Path.GetDirectoryName(heartbeat));
+            File.WriteAllText(heartbeat, "");
+            File.SetLastWriteTimeUtc(heartbeat, DateTime.UtcNow.AddSeconds(secondsFromNow));
+            var view = View3D();
+
+            Assert.Equal(Result.Succeeded, Send(view, Window(view, 1600, 900)));
+
+            Assert.Equal("MIMEVIA Studio: " + dialog, dialogs.ToString().Trim());
+        }
+
+        [Fact]
+        public void SendRetriesAsSetOfViewsWhenViewIsOpenInNoWindow()
+        {
+            Assert.Equal(Result.Succeeded, Send(View3D()));
+
+            Assert.Single(Directory.GetFiles(Inbox, "*.png"));
+            Assert.Equal(2560, (int)Manifest()["width"]);
+        }
+
+        [Fact]
+        public void SendFitsTallWindowVertically()
+        {
+            var view = View3D();
+
+            Assert.Equal(Result.Succeeded, Send(view, Window(view, 900, 1600)));
+
+            var manifest = Manifest();
+            Assert.Equal(2560, (int)manifest["height"]);
+            Assert.True((int)manifest["width"] < 2560);
+        }
+
+        [Fact]
+        public void ManifestEscapesViewName()
+        {
+            const string name = "A \"B\" \\ C\u0001";
+            var view = View3D(name);
+
+            Assert.Equal(Result.Succeeded, Send(view, Window(view, 1600, 900)));
+
+            Assert.DoesNotContain("\u0001", File.ReadAllText(Directory.GetFiles(Inbox, "*.json").Single()));
+            Assert.Equal(name, (string)Manifest()["view_name"]);
+        }
     }
 }
