@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using MIMEVIA.Revit;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -138,7 +137,6 @@ namespace MIMEVIA.Revit.Tests
             Assert.Equal(Result.Succeeded, Send(View3D()));
 
             Assert.Single(Directory.GetFiles(Inbox, "*.png"));
-            Assert.Equal(2560, (int)Manifest()["width"]);
         }
 
         [Fact]

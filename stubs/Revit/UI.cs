@@ -40,15 +40,7 @@ namespace Autodesk.Revit.UI
             return panel;
         }
 
-        public List<RibbonPanel> GetRibbonPanels(string tabName)
-        {
-            List<RibbonPanel> panels;
-            if (!tabs.TryGetValue(tabName, out panels))
-            {
-                throw new Autodesk.Revit.Exceptions.ArgumentException("There is no tab \"" + tabName + "\"");
-            }
-            return panels;
-        }
+        public List<RibbonPanel> GetRibbonPanels(string tabName) { return tabs[tabName]; }
     }
 
     public sealed class RibbonPanel
