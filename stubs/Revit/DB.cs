@@ -108,7 +108,7 @@ namespace Autodesk.Revit.DB
             var along = options.PixelSize;
             var across = along * 3 / 4;
             var horizontal = options.FitDirection == FitDirectionType.Horizontal;
-            foreach (var id in views.Where(id => id == ActiveView.Id))
+            foreach (var id in views.Where(viewId => viewId == ActiveView.Id))
             {
                 using (var image = new Bitmap(horizontal ? along : across, horizontal ? across : along))
                 {
