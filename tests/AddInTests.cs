@@ -47,7 +47,9 @@ namespace MIMEVIA.Revit.Tests
 
         static UIView Window(View view, int width, int height) => new UIView(view.Id, new Rectangle(0, 0, width, height));
 
-        JObject Manifest() => JObject.Parse(File.ReadAllText(Directory.GetFiles(Inbox, "*.json").Single()));
+        string ManifestText() => File.ReadAllText(Directory.GetFiles(Inbox, "*.json").Single());
+
+        JObject Manifest() => JObject.Parse(ManifestText());
 
         [Fact]
         public void StartupAddsSendViewButtonToMimeviaTab()
@@ -159,7 +161,7 @@ namespace MIMEVIA.Revit.Tests
 
             Assert.Equal(Result.Succeeded, Send(view, Window(view, 1600, 900)));
 
-            Assert.DoesNotContain("\u0001", File.ReadAllText(Directory.GetFiles(Inbox, "*.json").Single()));
+            Assert.DoesNotContain("\u0001", ManifestText());
             Assert.Equal(name, (string)Manifest()["view_name"]);
         }
     }

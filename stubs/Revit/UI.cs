@@ -61,11 +61,10 @@ namespace Autodesk.Revit.UI
 
     public sealed class PushButtonData
     {
-        internal readonly string Name, Text, AssemblyName, ClassName;
+        internal readonly string Text, AssemblyName, ClassName;
 
         public PushButtonData(string name, string text, string assemblyName, string className)
         {
-            Name = name;
             Text = text;
             AssemblyName = assemblyName;
             ClassName = className;
