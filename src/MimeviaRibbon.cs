@@ -29,16 +29,16 @@ namespace MIMEVIA.Revit
                 var data = new PushButtonData(
                     "MIMEVIA_SendView", "Send View", typeof(MimeviaRibbon).Assembly.Location,
                     typeof(SendViewCommand).FullName);
-                var b = panel.AddItem(data) as PushButton;
-                if (b != null)
+                var button = panel.AddItem(data) as PushButton;
+                if (button != null)
                 {
-                    b.ToolTip = "Send the active view to MIMEVIA Studio";
+                    button.ToolTip = "Send the active view to MIMEVIA Studio";
                     // Icons are looked up in an "icons" folder beside the add-in assembly. A
                     // missing file just leaves the button without that image.
                     var dir = Path.Combine(Path.GetDirectoryName(typeof(MimeviaRibbon).Assembly.Location) ?? "",
                                            "icons");
-                    SetIcon(b, Path.Combine(dir, "mimevia_send_16.png"), false);
-                    SetIcon(b, Path.Combine(dir, "mimevia_send_32.png"), true);
+                    SetIcon(button, Path.Combine(dir, "mimevia_send_16.png"), false);
+                    SetIcon(button, Path.Combine(dir, "mimevia_send_32.png"), true);
                 }
             }
             catch (Exception ex)
