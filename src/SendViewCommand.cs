@@ -153,11 +153,11 @@ namespace MIMEVIA.Revit
         /// The manifest is built by hand at schema 1. All text values go through Quote, and numbers
         /// use the invariant culture so digits never pick up local separators.
         /// </summary>
-        static string BuildManifest(string id, string year, string view, int width, int height)
+        static string BuildManifest(string id, string hostVersion, string viewName, int width, int height)
         {
             return "{\"schema\":1,\"id\":" + Quote(id) +
-                ",\"source\":\"revit\",\"host_version\":" + Quote(year) +
-                ",\"view_name\":" + Quote(view) +
+                ",\"source\":\"revit\",\"host_version\":" + Quote(hostVersion) +
+                ",\"view_name\":" + Quote(viewName) +
                 ",\"capture\":\"viewport\",\"width\":" +
                 width.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",\"height\":" +
                 height.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",\"created_at\":" +
